@@ -14,7 +14,7 @@ using System.Windows.Forms;
 
 namespace PrilaTix
 {
-    internal sealed class LauncherForm : Form
+    internal sealed partial class LauncherForm : Form
     {
         private const string TitleText = "Fentario Open Beta";
         private const string ManifestUrl = "https://game-portal.example/downloads/patches/manifest.json";
