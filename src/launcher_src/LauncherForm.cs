@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
@@ -17,8 +18,8 @@ namespace PrilaTix
     internal sealed partial class LauncherForm : Form
     {
         private const string TitleText = "Fentario Open Beta";
-        private const string ManifestUrl = "https://game-portal.example/downloads/patches/manifest.json";
-        private const string SiteUrl = "https://game-portal.example/";
+        private static readonly string ManifestUrl = ConfigurationManager.AppSettings["ManifestUrl"] ?? "https://game-portal.example/downloads/patches/manifest.json";
+        private static readonly string SiteUrl = ConfigurationManager.AppSettings["SiteUrl"] ?? "https://game-portal.example/";
         private const string ServerIp = "203.0.113.10";
         private const string ServerPort = "44406";
 
