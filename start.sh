@@ -26,3 +26,5 @@ python3 stubs/portal.py "$port" "$run/portal" &
 portal=$!
 trap 'kill $portal 2>/dev/null || true' EXIT
 mono "$run/launcher/PrilaTix.exe"
+# a launcher that applied its staged update has started the new one: keep the portal until that one closes too
+while pgrep -f "$run/launcher/PrilaTix.exe" >/dev/null; do sleep 1; done

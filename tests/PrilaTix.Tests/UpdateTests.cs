@@ -106,7 +106,7 @@ namespace PrilaTix.Tests
         public void UpdateAndPlayInstallsAndStartsTheGame()
         {
             string source = Path.Combine(Path.GetTempPath(), "prilatix-main.exe");
-            Compile(source, "System.IO.File.WriteAllText(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, \"ran.txt\"), \"ran\");");
+            CompileMarkerProgram(source);
             Publish("Main.exe", File.ReadAllBytes(source));
             using (LauncherForm form = new LauncherForm())
             {
@@ -121,10 +121,10 @@ namespace PrilaTix.Tests
             Assert.True(File.Exists(Path.Combine(Root, "ran.txt")));
         }
 
-        internal static void Compile(string outputPath, string mainBody)
+        internal static void CompileMarkerProgram(string outputPath)
         {
             CompilerParameters parameters = new CompilerParameters { GenerateExecutable = true, OutputAssembly = outputPath };
-            CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, "static class P { static void Main() { " + mainBody + " } }");
+            CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, "static class P { static void Main() { System.IO.File.WriteAllText(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, \"ran.txt\"), \"ran\"); } }");
             Assert.Empty(results.Errors);
         }
 
