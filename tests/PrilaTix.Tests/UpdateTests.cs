@@ -72,7 +72,7 @@ namespace PrilaTix.Tests
             Assert.Equal("kept", File.ReadAllText(Path.Combine(Root, "data", "kept.txt")));
             Assert.Contains("Width=1024", File.ReadAllText(Path.Combine(Root, "config.ini")));
             string backup = Directory.GetFiles(Path.Combine(Root, ".prilatix", "backup"), "*", SearchOption.AllDirectories).Single();
-            Assert.Equal(Path.Combine("data", "old.txt"), backup.Substring(backup.Length - 12));
+            Assert.EndsWith(Path.Combine("data", "old.txt"), backup);
             Assert.Equal("old", File.ReadAllText(backup));
         }
 
@@ -99,7 +99,7 @@ namespace PrilaTix.Tests
                 Assert.Contains("Actiunea nu a reusit. " + message, form.Controls.Find("logBox", true)[0].Text);
             }
             Assert.Equal("old", File.ReadAllText(Path.Combine(Root, "data", "old.txt")));
-            Assert.False(Directory.Exists(Path.Combine(Root, ".prilatix", "backup")) && Directory.EnumerateFileSystemEntries(Path.Combine(Root, ".prilatix", "backup")).Any());
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(Root, ".prilatix", "backup")));
         }
 
         [Fact]
