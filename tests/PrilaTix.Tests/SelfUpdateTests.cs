@@ -22,7 +22,7 @@ namespace PrilaTix.Tests
                 bool exited = launcher.WaitForExit(30000);
                 if (!exited)
                 {
-                    Process.GetProcessById(launcher.Id).Kill();
+                    launcher.Kill();
                 }
                 Assert.True(exited);
             }

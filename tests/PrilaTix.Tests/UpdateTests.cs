@@ -105,9 +105,9 @@ namespace PrilaTix.Tests
         [Fact]
         public void UpdateAndPlayInstallsAndStartsTheGame()
         {
-            string source = Path.Combine(Path.GetTempPath(), "prilatix-main.exe");
-            CompileMarkerProgram(source);
-            Publish("Main.exe", File.ReadAllBytes(source));
+            string gamePath = Path.Combine(Path.GetTempPath(), "prilatix-main.exe");
+            CompileMarkerProgram(gamePath);
+            Publish("Main.exe", File.ReadAllBytes(gamePath));
             using (LauncherForm form = new LauncherForm())
             {
                 Assert.Equal(0, ClickAndWait(form, "playButton"));
@@ -124,7 +124,7 @@ namespace PrilaTix.Tests
         internal static void CompileMarkerProgram(string outputPath)
         {
             CompilerParameters parameters = new CompilerParameters { GenerateExecutable = true, OutputAssembly = outputPath };
-            CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, "static class P { static void Main() { System.IO.File.WriteAllText(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, \"ran.txt\"), \"ran\"); } }");
+            CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, "static class Marker { static void Main() { System.IO.File.WriteAllText(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, \"ran.txt\"), \"ran\"); } }");
             Assert.Empty(results.Errors);
         }
 
